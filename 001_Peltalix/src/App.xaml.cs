@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;
+using PlatformConfiguration = Xamarin.Forms.PlatformConfiguration;
 
 namespace Peltalix
 {
