@@ -481,7 +481,7 @@ namespace Peltalix
                         try
                         {
                             bytearrayinput = new byte[fsSrc.Length];
-                            iReadLen = decStream.Read(bytearrayinput, 0, bytearrayinput.Length);
+                            iReadLen = decStream.ReadAtLeast(bytearrayinput, bytearrayinput.Length, false);
                             fsDst.Write(bytearrayinput, 0, iReadLen);
                             fsDst.Flush();
                         }

@@ -7,6 +7,7 @@ using System.IO;
 using XLabs.Forms.Controls;
 using System.Xml.Serialization;
 
+[assembly: Dependency(typeof(Peltalix.PageAppStart))]
 namespace Peltalix {
     public class PageAppStart : IPageAppStart {
 

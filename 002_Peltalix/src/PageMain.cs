@@ -1,6 +1,7 @@
 using Xamarin.Forms;
 using XLabs.Forms.Controls;
 
+[assembly: Dependency(typeof(Peltalix.PageMain))]
 namespace Peltalix {
     public class PageMain : IPageMain {
 

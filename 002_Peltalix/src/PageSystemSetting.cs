@@ -6,6 +6,7 @@ using System.IO;
 using System.Security.AccessControl;
 using XLabs.Forms.Controls;
 
+[assembly: Dependency(typeof(Peltalix.PageSystemSetting))]
 namespace Peltalix {
     public class PageSystemSetting : IPageSystemSetting {
 
@@ -37,7 +38,7 @@ namespace Peltalix {
             tel_no.Text = mSystemSetting.Phone_number;
 
             Label serialno = ssPage.FindByName<Label>("serial_number");
-            serialno.Text = mSystemSetting.Serial_number;
+            serialno.Text = App.mDeviceInfo.SerialNo;
 
             Label terminal_number = ssPage.FindByName<Label>("terminal_number");
             terminal_number.Text = string.IsNullOrEmpty(mSystemSetting.Terminal_number) ? "" : string.Format("（{0}）", mSystemSetting.Terminal_number);

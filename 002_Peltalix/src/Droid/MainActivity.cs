@@ -6,7 +6,7 @@ using XLabs.Forms.Controls;
 
 
 namespace Peltalix.Droid {
-    [Activity(Label = "Peltalix", Icon = "@drawable/icon", ConfigurationChanges = global::Android.Content.PM.ConfigChanges.Keyboard | global::Android.Content.PM.ConfigChanges.Orientation | global::Android.Content.PM.ConfigChanges.ScreenSize, WindowSoftInputMode = SoftInput.AdjustResize)]
+    [Activity(Label = "Peltalix", MainLauncher = true, Icon = "@drawable/icon", ConfigurationChanges = global::Android.Content.PM.ConfigChanges.Keyboard | global::Android.Content.PM.ConfigChanges.Orientation | global::Android.Content.PM.ConfigChanges.ScreenSize, WindowSoftInputMode = SoftInput.AdjustResize)]
     public class MainActivity : XLabs.Forms.XFormsApplicationDroid {
         protected override void OnCreate(Bundle savedInstanceState) {
             base.OnCreate(savedInstanceState);
