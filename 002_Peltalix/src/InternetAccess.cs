@@ -13,7 +13,8 @@ namespace Peltalix {
 
     public class InternetAccess {
 
-        public const string WEB_SERVER_URL = "http://192.168.199.111:9000/lsyt/android.php";
+        // The app server; the PELTALIX_SERVER_URL environment variable points it elsewhere.
+        public static readonly string WEB_SERVER_URL = Environment.GetEnvironmentVariable("PELTALIX_SERVER_URL") ?? "http://192.168.199.111:9000/lsyt/android.php";
 
         private const string QUERY_STRING_MODE = "mode";
         private const string QUERY_STRING_DATE = "date";
@@ -199,8 +200,7 @@ namespace Peltalix {
 
                         FileStream fileStream = File.OpenWrite(pDestFilePath);
                         using (Stream iStream = webResponse.GetResponseStream()) {
-                            int bytesRead = (int)iStream.Length;
-                            bytesRead = iStream.Read(buffer, 0, buffer.Length);
+                            int bytesRead = iStream.Read(buffer, 0, buffer.Length);
 
                             while (bytesRead > 0) {
                                 fileStream.Write(buffer, 0, bytesRead);

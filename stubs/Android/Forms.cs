@@ -35,9 +35,13 @@ namespace Xamarin.Forms
         private class LoopTicker : Ticker
         {
             private Timer mTimer;
+            private TaskCompletionSource<bool> mRunning;
 
+            /// <summary>Signals every 16 ms on the main loop; a running animation keeps the loop busy.</summary>
             protected override void EnableTimer()
             {
+                mRunning = new TaskCompletionSource<bool>();
+                Screen.Current.Loop.Track(mRunning.Task);
                 mTimer = new Timer(_ => Device.BeginInvokeOnMainThread(() => SendSignals()), null, 0, 16);
             }
 
@@ -45,6 +49,7 @@ namespace Xamarin.Forms
             {
                 mTimer?.Dispose();
                 mTimer = null;
+                mRunning?.TrySetResult(true);
             }
         }
 

@@ -26,6 +26,8 @@ namespace StandIn
 
         public MainLoop()
         {
+            // timers and page loads run on the pool: enough threads that none of them waits for one
+            ThreadPool.SetMinThreads(32, 32);
             mThread = new Thread(Run) { IsBackground = true, Name = "main" };
             mThread.Start();
         }
@@ -235,16 +237,22 @@ namespace StandIn
             Print("alert: " + alert.Title + ": " + alert.Message + " [" + string.Join("/", new[] { alert.Accept, alert.Cancel }.Where(b => b != null)) + "]");
         }
 
-        /// <summary>Does one action of the console, on the main loop, and waits until the app settles.</summary>
+        /// <summary>Does one action of the console once the app has settled, and waits until it settles again.</summary>
         public void Do(string line)
         {
             Loop.WaitIdle();
-            Print("> " + line);
-            Loop.Invoke(() => Act(line.Trim().Split(' ', 3)));
+            Act(line);
             Loop.WaitIdle();
         }
 
-        private void Act(string[] action)
+        /// <summary>Does one action of the console on the main loop at once, whatever the app is doing.</summary>
+        public void Act(string line)
+        {
+            Print("> " + line);
+            Loop.Invoke(() => Touch(line.Trim().Split(' ', 3)));
+        }
+
+        private void Touch(string[] action)
         {
             if (action[0] == "accept" || action[0] == "cancel")
             {
