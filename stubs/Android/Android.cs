@@ -210,7 +210,7 @@ namespace Android.Content
         public void StartService(Intent service)
         {
             Android.App.IntentService instance = (Android.App.IntentService)Activator.CreateInstance(service.Component);
-            Screen.Print("service started: " + service.Component.Name);
+            Screen.Print("service started: " + service.Component.FullName);
             Screen.Current?.Loop.Track(Task.Run(() => instance.HandleIntent(service)));
         }
 
