@@ -126,9 +126,9 @@ namespace Android.Content.PM
                 throw new ArgumentException("package not installed: " + packageName);
             }
             PackageInfo info = new PackageInfo { PackageName = packageName, VersionName = (string)manifest.Attribute(Manifest.Ns + "versionName") };
-            string cert = System.Environment.GetEnvironmentVariable("ANDROID_APP_CERT");
             if ((flags & PackageInfoFlags.Signatures) != 0)
             {
+                string cert = System.Environment.GetEnvironmentVariable("ANDROID_APP_CERT");
                 info.Signatures = new List<Signature>();
                 if (!string.IsNullOrEmpty(cert))
                 {
@@ -151,11 +151,11 @@ namespace Android.Content.PM
                         return null;
                     }
                     XElement manifest;
-                    using (StreamReader reader = new StreamReader(manifestEntry.Open()))
+                    using (Stream stream = manifestEntry.Open())
                     {
-                        manifest = XElement.Parse(reader.ReadToEnd());
+                        manifest = XElement.Load(stream);
                     }
-                    PackageInfo info = new PackageInfo { PackageName = (string)manifest.Attribute("package"), VersionName = (string)manifest.Attribute(Manifest.Ns + "versionName") };
+                    PackageInfo info = new PackageInfo { PackageName = (string)manifest.Attribute("package") };
                     if ((flags & PackageInfoFlags.Signatures) != 0)
                     {
                         info.Signatures = zip.Entries
