@@ -22,6 +22,7 @@ namespace Peltalix.Tests
             Directory.CreateDirectory(Path.Combine(folder, "lsyt/android/settings"));
             File.WriteAllText(Path.Combine(folder, "lsyt/android/settings/a.xml"), "<settings />");
             string saved = Path.Combine(TestDevice.Storage, "settings.xml");
+            File.WriteAllText(saved, "<settings>an older and longer file</settings>");
 
             InternetAccessResult first = new InternetAccess().DownloadSettingInfo("", saved);
             Assert.Equal("1", first.Datacnt);

@@ -75,6 +75,9 @@ namespace Peltalix.Tests
             Assert.True(crypt.DecryptFile(PathOf("a"), PathOf("b")));
             Assert.Equal("plain text of a file", File.ReadAllText(PathOf("b")));
             Assert.False(crypt.EncryptFile(PathOf("missing")));
+            Assert.False(new ComCryptA(null).EncryptFile(PathOf("b")));
+            Assert.Equal("plain text of a file", File.ReadAllText(PathOf("b")));
+            Assert.False(File.Exists(PathOf("b") + ".copy"));
         }
 
         [Fact]

@@ -326,7 +326,7 @@ namespace Peltalix
                 {
                     if (!bRet)
                     {
-                        File.Copy(strCopy, pSrcFilePath);
+                        File.Copy(strCopy, pSrcFilePath, true);
                     }
                     File.Delete(strCopy);
                 }

@@ -164,7 +164,7 @@ namespace Peltalix {
                 webRequest.KeepAlive = true;
 
                 // 3 发送文件
-                Stream requestStream = webRequest.GetRequestStream();
+                using Stream requestStream = webRequest.GetRequestStream();
                 if (pUpFiles != null) {
                     foreach (string key in pUpFiles.Keys) {
                         if (!File.Exists(pUpFiles[key])) { continue; }
@@ -198,7 +198,7 @@ namespace Peltalix {
                         long totalRead = 0;
                         byte[] buffer = new byte[1024];
 
-                        FileStream fileStream = File.OpenWrite(pDestFilePath);
+                        using FileStream fileStream = File.Open(pDestFilePath, FileMode.Create, FileAccess.Write);
                         using (Stream iStream = webResponse.GetResponseStream()) {
                             int bytesRead = iStream.Read(buffer, 0, buffer.Length);
 
