@@ -15,6 +15,8 @@ namespace Peltalix.Tests
         public void Browser_ShowsTheErrorPageWhenTheServerFails_AndTheWebSystemWhenItAnswers()
         {
             Screen screen = TestDevice.Start();
+            screen.Do("type data_path " + TestDevice.Storage + "/data");
+            screen.Do("tap saveButton");
             Assert.True(screen.Shows("BrowserError"));
             Assert.False(screen.Shows("Browser"));
 
@@ -103,7 +105,7 @@ namespace Peltalix.Tests
         [Fact]
         public void ExitIcon_ClosesTheApp()
         {
-            Screen screen = TestDevice.Start();
+            Screen screen = TestDevice.Start("SN1", TestDevice.Preset());
             screen.Do("tap exitImg");
             Assert.True(screen.Closed);
         }

@@ -22,15 +22,18 @@ namespace Peltalix.Tests
         }
 
         [Fact]
-        public void FirstStart_WritesTheEncryptedDefaultSetting_AndShowsTheMainPage()
+        public void FirstStart_WritesTheEncryptedDefaultSetting_AndWaitsForTheSettingsSave()
         {
             Screen screen = TestDevice.Start();
 
-            Assert.IsType<MainPage>(screen.TopPage);
+            Assert.IsType<SystemSettingPage>(screen.TopPage);
             Assert.DoesNotContain("Server_addr", File.ReadAllText(TestDevice.SettingFile));
             Assert.Equal("www.appserver.example", TestDevice.Saved.Server_addr);
+
+            screen.Do("type data_path " + TestDevice.Storage + "/data");
+            screen.Do("tap saveButton");
+            Assert.IsType<MainPage>(screen.TopPage);
             Assert.Equal("http://www.appserver.example:800/lsyt/mobile.php", App.mSystemSetting.Server_URL);
-            Assert.Equal(0, screen.Count("page: SystemSettingPage"));
         }
 
         [Fact]

@@ -59,6 +59,7 @@ namespace Peltalix {
                 defaultSetting.Server_entry = "lsyt/mobile.php";
 
                 FileUtil.WriteFile(_systemSettingFile, SerializerHelper<SystemSetting>.ObjectToXml(defaultSetting));
+                is_changed_device = true;
             } else {
                 SystemSetting oldSetting = SerializerHelper<SystemSetting>.XmlToObject(FileUtil.ReadFile(_systemSettingFile));
                 if (App.mDeviceInfo.SerialNo != oldSetting.Serial_number) {
