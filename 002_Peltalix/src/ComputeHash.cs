@@ -48,7 +48,17 @@ namespace Peltalix
             byte b = 0;
             FileStream FileStreamInstance = new FileStream(strFileName, FileMode.Open, FileAccess.Read);
             MD5CryptoServiceProvider MD5CryptoServiceProviderIntance = new MD5CryptoServiceProvider();
-            byte[] FileBytes = MD5CryptoServiceProviderIntance.ComputeHash(FileStreamInstance);
+            byte[] FileBytes = null;
+            try
+            {
+                FileBytes = MD5CryptoServiceProviderIntance.ComputeHash(FileStreamInstance);
+            }
+            finally
+            {
+                //Clear the FileStreamInstance resourse
+                FileStreamInstance.Close();
+                FileStreamInstance = null;
+            }
 
             HashResult = "";
             foreach (byte FileByte in FileBytes)
@@ -59,9 +69,6 @@ namespace Peltalix
             //Clear the MD5CryptoServiceProviderIntance resourse
             MD5CryptoServiceProviderIntance.Clear();
             MD5CryptoServiceProviderIntance = null;
-            //Clear the FileStreamInstance resourse
-            FileStreamInstance.Close();
-            FileStreamInstance = null;
             return HashResult;
         }
 
@@ -94,7 +101,17 @@ namespace Peltalix
             byte b = 0;
             FileStream FileStreamInstance = new FileStream(strFileName, FileMode.Open, FileAccess.Read);
             SHA1CryptoServiceProvider SHA1CryptoServiceProviderIntance = new SHA1CryptoServiceProvider();
-            byte[] FileBytes = SHA1CryptoServiceProviderIntance.ComputeHash(FileStreamInstance);
+            byte[] FileBytes = null;
+            try
+            {
+                FileBytes = SHA1CryptoServiceProviderIntance.ComputeHash(FileStreamInstance);
+            }
+            finally
+            {
+                //Clear the FileStreamInstance resourse
+                FileStreamInstance.Close();
+                FileStreamInstance = null;
+            }
 
             HashResult = "";
             foreach (byte FileByte in FileBytes)
@@ -105,9 +122,6 @@ namespace Peltalix
             //Clear the SHA1CryptoServiceProviderIntance resourse
             SHA1CryptoServiceProviderIntance.Clear();
             SHA1CryptoServiceProviderIntance = null;
-            //Clear the FileStreamInstance resourse
-            FileStreamInstance.Close();
-            FileStreamInstance = null;
             return HashResult;
         }
 
