@@ -62,6 +62,7 @@ namespace Peltalix
             if (mOldUrl != tSvrUrl)
             {
                 Browser.Source = tSvrUrl;
+                mOldUrl = tSvrUrl;
             }
         }
 
