@@ -78,6 +78,10 @@ namespace Peltalix.Tests
             Assert.False(new ComCryptA(null).EncryptFile(PathOf("b")));
             Assert.Equal("plain text of a file", File.ReadAllText(PathOf("b")));
             Assert.False(File.Exists(PathOf("b") + ".copy"));
+            File.WriteAllText(PathOf("b.copy"), "left over");
+            Assert.True(crypt.EncryptFile(PathOf("b")));
+            Assert.True(crypt.DecryptFile(PathOf("b"), PathOf("c")));
+            Assert.Equal("plain text of a file", File.ReadAllText(PathOf("c")));
         }
 
         [Fact]

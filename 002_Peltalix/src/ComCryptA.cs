@@ -307,7 +307,7 @@ namespace Peltalix
 
             try
             {
-                File.Copy(pSrcFilePath, strCopy);
+                File.Copy(pSrcFilePath, strCopy, true);
 
                 bRet = EncryptFile(strCopy, pSrcFilePath);
 
