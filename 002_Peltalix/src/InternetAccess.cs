@@ -29,7 +29,7 @@ namespace Peltalix {
         public InternetAccess() {
             StringBuilder sb = new StringBuilder(WEB_SERVER_URL);
 
-            mPhoneNumber = (string)App.mSystemSetting.Phone_number;
+            mPhoneNumber = App.mSystemSetting.Phone_number;
             sb.Append("?tno=").Append(WebUtility.UrlEncode(mPhoneNumber));
 
             mSerialNumber = App.mDeviceInfo.SerialNo;
@@ -63,16 +63,14 @@ namespace Peltalix {
             queryParams.Add(QUERY_STRING_MODE, "dsettings");
             queryParams.Add(QUERY_STRING_DATE, pLastDownloadDate);
 
-            InternetAccessResult retVal = DoHttpAccess(queryParams, null, pFileSavePath);
-            return retVal;
+            return DoHttpAccess(queryParams, null, pFileSavePath);
         }
 
         public InternetAccessResult RegisteTerminal() {
             NameValueCollection queryParams = new NameValueCollection();
             queryParams.Add(QUERY_STRING_MODE, "upno");
 
-            InternetAccessResult retVal = DoHttpAccess(queryParams, null);
-            return retVal;
+            return DoHttpAccess(queryParams, null);
         }
 
         public bool UploadErrorFile() {
@@ -80,7 +78,7 @@ namespace Peltalix {
             queryParams.Add(QUERY_STRING_MODE, "uerror");
 
             // 1 读取已生成的错误日志
-            string logPath = Path.Combine(App.mSystemSetting.Data_path, "Error");
+            string logPath = Path.Combine(App.mSystemSetting.Data_path, App.FOLDER_NAME_ERROR);
 
             if (!Directory.Exists(logPath)) {
                 Directory.CreateDirectory(logPath);
@@ -127,8 +125,7 @@ namespace Peltalix {
             queryParams.Add(QUERY_STRING_MODE, "dpgvercheck");
             queryParams.Add("pkg", pPackageName);
 
-            InternetAccessResult retVal = DoHttpAccess(queryParams, null);
-            return retVal;
+            return DoHttpAccess(queryParams, null);
         }
 
         public InternetAccessResult DownloadProgram(string pPackageName, string pFileSavePath) {
@@ -137,8 +134,7 @@ namespace Peltalix {
             queryParams.Add(QUERY_STRING_MODE, "dprogram");
             queryParams.Add("pkg", pPackageName);
 
-            InternetAccessResult retVal = DoHttpAccess(queryParams, null, pFileSavePath);
-            return retVal;
+            return DoHttpAccess(queryParams, null, pFileSavePath);
         }
 
         private InternetAccessResult DoHttpAccess(NameValueCollection pParams, NameValueCollection pUpFiles, string pDestFilePath = null) {

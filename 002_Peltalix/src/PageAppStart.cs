@@ -26,8 +26,7 @@ namespace Peltalix {
 
             await App.BaseRootPage.Navigation.PushModalAsync(ssp);
 
-            bool isSaved = await ssp.mTaskCompletaionSource.Task;
-            return isSaved;
+            return await ssp.mTaskCompletaionSource.Task;
         }
 
         public async Task<bool> initApp() {
@@ -47,11 +46,11 @@ namespace Peltalix {
             await asp.setProgress(0.1);
 
             // 2.1 Get System Instance Information
-            await asp.setMessageText((string)AppResources.MsgAppStartupReadingSystemSetting);
+            await asp.setMessageText(AppResources.MsgAppStartupReadingSystemSetting);
             bool is_changed_device = false;
 
             // 2-1.1 Load Information from Setting File.
-            string _systemSettingFile = Path.Combine(_systemPath, "System.Setting");
+            string _systemSettingFile = Path.Combine(_systemPath, App.FILE_NAME_SYS_SETTING);
             if (!File.Exists(_systemSettingFile)) {
                 SystemSetting defaultSetting = new SystemSetting();
                 defaultSetting.Server_addr = "www.appserver.example";
@@ -76,7 +75,7 @@ namespace Peltalix {
             App.mSystemSetting = SerializerHelper<SystemSetting>.XmlToObject(FileUtil.ReadFile(_systemSettingFile));
 
             await asp.setProgress(1);
-            await asp.setMessageText((string)AppResources.MsgAppStartupInitFinished);
+            await asp.setMessageText(AppResources.MsgAppStartupInitFinished);
             return true;
         }
 

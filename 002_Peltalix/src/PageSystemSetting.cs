@@ -23,44 +23,44 @@ namespace Peltalix {
             SystemSettingPage ssPage = (SystemSettingPage)mCallerPage;
 
             /// System Setting XML file.
-            string fileSystemSetting = Path.Combine(App.mDeviceInfo.SystemPath, "System.Setting");
-            SystemSetting mSystemSetting;
+            string fileSystemSetting = Path.Combine(App.mDeviceInfo.SystemPath, App.FILE_NAME_SYS_SETTING);
+            SystemSetting systemSetting;
             if (!File.Exists(fileSystemSetting)) {
-                mSystemSetting = new SystemSetting();
+                systemSetting = new SystemSetting();
                 ssPage.FindByName<ImageButton>("cancelImg").IsVisible = false;
             } else {
-                mSystemSetting = SerializerHelper<SystemSetting>.XmlToObject(FileUtil.ReadFile(fileSystemSetting));
+                systemSetting = SerializerHelper<SystemSetting>.XmlToObject(FileUtil.ReadFile(fileSystemSetting));
             }
 
-            ssPage.mSystemSetting = mSystemSetting;
+            ssPage.mSystemSetting = systemSetting;
 
             Entry tel_no = ssPage.FindByName<Entry>("phone_number");
-            tel_no.Text = mSystemSetting.Phone_number;
+            tel_no.Text = systemSetting.Phone_number;
 
             Label serialno = ssPage.FindByName<Label>("serial_number");
             serialno.Text = App.mDeviceInfo.SerialNo;
 
             Label terminal_number = ssPage.FindByName<Label>("terminal_number");
-            terminal_number.Text = string.IsNullOrEmpty(mSystemSetting.Terminal_number) ? "" : string.Format("（{0}）", mSystemSetting.Terminal_number);
+            terminal_number.Text = string.IsNullOrEmpty(systemSetting.Terminal_number) ? "" : string.Format("（{0}）", systemSetting.Terminal_number);
 
             Entry data_path = ssPage.FindByName<Entry>("data_path");
-            data_path.Text = mSystemSetting.Data_path;
+            data_path.Text = systemSetting.Data_path;
 
             Entry server_addr = ssPage.FindByName<Entry>("server_addr");
-            server_addr.Text = mSystemSetting.Server_addr;
+            server_addr.Text = systemSetting.Server_addr;
 
             Entry server_port = ssPage.FindByName<Entry>("server_port");
-            server_port.Text = mSystemSetting.Server_port;
+            server_port.Text = systemSetting.Server_port;
 
             Entry server_entry = ssPage.FindByName<Entry>("server_entry");
-            server_entry.Text = mSystemSetting.Server_entry;
+            server_entry.Text = systemSetting.Server_entry;
         }
 
         public void saveSetting() {
             SystemSettingPage sspage = (SystemSettingPage)mCallerPage;
 
             // 2 保存系统配置文件（主程序使用 App.mSystemSetting）
-            string file = Path.Combine(App.mDeviceInfo.SystemPath, "System.Setting");
+            string file = Path.Combine(App.mDeviceInfo.SystemPath, App.FILE_NAME_SYS_SETTING);
             FileUtil.WriteFile(file, SerializerHelper<SystemSetting>.ObjectToXml(sspage.mSystemSettingUpd));
             App.mSystemSetting = SerializerHelper<SystemSetting>.XmlToObject(FileUtil.ReadFile(file));
 
