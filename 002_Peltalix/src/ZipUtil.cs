@@ -21,19 +21,16 @@ namespace Peltalix
                 return;
             }
             FastZip fzip = new FastZip();
-            string filter = null;
-            fzip.ExtractZip(pScZipFile, pDstFolder, filter);
+            fzip.ExtractZip(pScZipFile, pDstFolder, null);
         }
 
         public void ZipFiles(string pZipFile, List<string> pFiles)
         {
-            string[] files = pFiles.ToArray();
-
             using (ZipOutputStream s = new ZipOutputStream(File.Create(pZipFile)))
             {
                 s.SetLevel(9); // 0-9 9 == best compress
                 byte[] buffer = new byte[4096];
-                foreach (string file in files)
+                foreach (string file in pFiles)
                 {
                     ZipEntry entry = new ZipEntry(Path.GetFileName(file));
                     entry.DateTime = DateTime.Now;
