@@ -45,13 +45,12 @@ namespace Peltalix
         public string ComputeFileHashMD5(string strFileName)
         {
             string HashResult = null;
-            byte b = 0;
             FileStream FileStreamInstance = new FileStream(strFileName, FileMode.Open, FileAccess.Read);
             MD5CryptoServiceProvider MD5CryptoServiceProviderIntance = new MD5CryptoServiceProvider();
-            byte[] FileBytes = null;
+            byte[] HashBytes = null;
             try
             {
-                FileBytes = MD5CryptoServiceProviderIntance.ComputeHash(FileStreamInstance);
+                HashBytes = MD5CryptoServiceProviderIntance.ComputeHash(FileStreamInstance);
             }
             finally
             {
@@ -61,10 +60,9 @@ namespace Peltalix
             }
 
             HashResult = "";
-            foreach (byte FileByte in FileBytes)
+            foreach (byte HashByte in HashBytes)
             {
-                b = FileByte;
-                HashResult += int.Parse(b.ToString()).ToString("x2");
+                HashResult += HashByte.ToString("x2");
             }
             //Clear the MD5CryptoServiceProviderIntance resourse
             MD5CryptoServiceProviderIntance.Clear();
@@ -76,17 +74,15 @@ namespace Peltalix
         public string ComputeStringHashMD5(string strInput)
         {
             string HashResult = null;
-            byte b = 0;
             byte[] inputBytes = null;
             inputBytes = Encoding.Default.GetBytes(strInput);
             MD5CryptoServiceProvider MD5CryptoServiceProviderIntance = new MD5CryptoServiceProvider();
-            byte[] FileBytes = MD5CryptoServiceProviderIntance.ComputeHash(inputBytes);
+            byte[] HashBytes = MD5CryptoServiceProviderIntance.ComputeHash(inputBytes);
 
             HashResult = "";
-            foreach (byte FileByte in FileBytes)
+            foreach (byte HashByte in HashBytes)
             {
-                b = FileByte;
-                HashResult += int.Parse(b.ToString()).ToString("x2");
+                HashResult += HashByte.ToString("x2");
             }
             //Clear the MD5CryptoServiceProviderIntance resourse
             MD5CryptoServiceProviderIntance.Clear();
@@ -98,13 +94,12 @@ namespace Peltalix
         public string ComputeFileHashSHA1(string strFileName)
         {
             string HashResult = null;
-            byte b = 0;
             FileStream FileStreamInstance = new FileStream(strFileName, FileMode.Open, FileAccess.Read);
             SHA1CryptoServiceProvider SHA1CryptoServiceProviderIntance = new SHA1CryptoServiceProvider();
-            byte[] FileBytes = null;
+            byte[] HashBytes = null;
             try
             {
-                FileBytes = SHA1CryptoServiceProviderIntance.ComputeHash(FileStreamInstance);
+                HashBytes = SHA1CryptoServiceProviderIntance.ComputeHash(FileStreamInstance);
             }
             finally
             {
@@ -114,10 +109,9 @@ namespace Peltalix
             }
 
             HashResult = "";
-            foreach (byte FileByte in FileBytes)
+            foreach (byte HashByte in HashBytes)
             {
-                b = FileByte;
-                HashResult += int.Parse(b.ToString()).ToString("x2");
+                HashResult += HashByte.ToString("x2");
             }
             //Clear the SHA1CryptoServiceProviderIntance resourse
             SHA1CryptoServiceProviderIntance.Clear();
@@ -129,17 +123,15 @@ namespace Peltalix
         public string ComputeStringHashSHA1(string strInput)
         {
             string HashResult = null;
-            byte b = 0;
             byte[] inputBytes = null;
             inputBytes = Encoding.Default.GetBytes(strInput);
             SHA1CryptoServiceProvider SHA1CryptoServiceProviderIntance = new SHA1CryptoServiceProvider();
-            byte[] FileBytes = SHA1CryptoServiceProviderIntance.ComputeHash(inputBytes);
+            byte[] HashBytes = SHA1CryptoServiceProviderIntance.ComputeHash(inputBytes);
 
             HashResult = "";
-            foreach (byte FileByte in FileBytes)
+            foreach (byte HashByte in HashBytes)
             {
-                b = FileByte;
-                HashResult += int.Parse(b.ToString()).ToString("x2");
+                HashResult += HashByte.ToString("x2");
             }
             //Clear the SHA1CryptoServiceProviderIntance resourse
             SHA1CryptoServiceProviderIntance.Clear();
@@ -167,7 +159,7 @@ namespace Peltalix
         // Compare Hash Value for File(Computed by MD5)
         public bool CompareFileHashMD5(string strHash, string strFileName)
         {
-            if (ComputeFileHashMD5(strFileName).ToString().Equals(strHash))
+            if (ComputeFileHashMD5(strFileName).Equals(strHash))
             {
                 return true;
             }
@@ -177,7 +169,7 @@ namespace Peltalix
         // Compare Hash Value for File(Computed by SHA1)
         public bool CompareFileHashSHA1(string strHash, string strFileName)
         {
-            if (ComputeFileHashSHA1(strFileName).ToString().Equals(strHash))
+            if (ComputeFileHashSHA1(strFileName).Equals(strHash))
             {
                 return true;
             }
@@ -200,7 +192,7 @@ namespace Peltalix
         // Compare Hash Value for String(Computed by MD5)
         public bool CompareStringHashMD5(string strHash, string strInput)
         {
-            if (ComputeStringHashMD5(strInput).ToString().Equals(strHash))
+            if (ComputeStringHashMD5(strInput).Equals(strHash))
             {
                 return true;
             }
@@ -210,7 +202,7 @@ namespace Peltalix
         // Compare Hash Value for String(Computed by SHA1)
         public bool CompareStringHashSHA1(string strHash, string strInput)
         {
-            if (ComputeStringHashSHA1(strInput).ToString().Equals(strHash))
+            if (ComputeStringHashSHA1(strInput).Equals(strHash))
             {
                 return true;
             }
