@@ -36,10 +36,9 @@ namespace Peltalix
 				btnBorderStyle.Setters.Add(new Setter { Property = Button.BorderWidthProperty, Value = 2 });
 				// Throws if the XAML resources have no buttonBorderColor entry.
 				btnBorderStyle.Setters.Add(new Setter { Property = Button.BorderColorProperty, Value = Application.Current.Resources["buttonBorderColor"] });
-				Style mainLogoStyle = btnBorderStyle;
 				// Added without a key, so it becomes an implicit style for every Button in the
 				// app.
-				Application.Current.Resources.Add(mainLogoStyle);
+				Application.Current.Resources.Add(btnBorderStyle);
 			} else {
 				// Runs on every platform except iOS; Resize shrinks the window while the keyboard
 				// is showing.
