@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Peltalix.Tests
 {
-    /// <summary>The main page on the stand-in device, against the app server replacement (jobs 3 to 8).</summary>
+    /// <summary>The main page on the stand-in device, against the app server replacement.</summary>
     public class MainPageTests
     {
         private const string Reload = "eval: window.location.reload()";

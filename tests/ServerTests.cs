@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Peltalix.Tests
 {
-    /// <summary>InternetAccess and the update check against the app server replacement (jobs 16, 17).</summary>
+    /// <summary>InternetAccess and the update check against the app server replacement.</summary>
     public class ServerTests
     {
         private const string Package = "com.peltalix.mobile";

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Peltalix.Tests
 {
-    /// <summary>Launch, start-up and the settings page (jobs 1, 2, 9, 10, 11).</summary>
+    /// <summary>Launch, start-up and the settings page.</summary>
     public class StartTests
     {
         [Fact]

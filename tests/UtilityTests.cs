@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Peltalix.Tests
 {
-    /// <summary>Encrypted files, hashes, zip, XML and the helpers (jobs 12 to 15, 18).</summary>
+    /// <summary>Encrypted files, hashes, zip, XML and the helpers.</summary>
     public class UtilityTests
     {
         private readonly string mFolder = Directory.CreateTempSubdirectory("peltalix-util").FullName;
